@@ -127,7 +127,7 @@ namespace JALLADEX.UI
                 YMoveChange();
             }
         }
-        private Brush _brushColor;
+        private Brush _brushColor = Brushes.Red;
         /// <summary>
         /// 描边颜色
         /// </summary>
@@ -201,6 +201,7 @@ namespace JALLADEX.UI
                     {
                         ImgData = (Bitmap)Image.FromStream(stream);
                     }
+                    strImgPath = value;
 
                 }
                 catch (Exception)
@@ -226,6 +227,7 @@ namespace JALLADEX.UI
                         _bitmap.Dispose();
                     }
                     ImgData = BitmapConverter.ToBitmap(value);
+                    strImgMat = value;
                 }
                 catch (Exception)
                 {
@@ -355,7 +357,7 @@ namespace JALLADEX.UI
                     bufferGraphics.DrawImage(bitmap, upperleft.X, upperleft.Y, bitmap.Width, bitmap.Height);
                     if (item.Selected)
                     {
-                        item.DrawPath(bufferGraphics);
+                        item.DrawPath(bufferGraphics, BrushColor);
                     }
 
                     matrix.Dispose();
@@ -832,6 +834,7 @@ namespace JALLADEX.UI
             }
             else
                 DefectList.Remove(tempDefect);
+            Refresh();
         }
         /// <summary>
         /// 键盘事件，delete键，箭头键.
