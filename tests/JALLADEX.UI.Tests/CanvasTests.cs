@@ -119,6 +119,14 @@ namespace JALLADEX.UI.Tests
             _canvas.ImagePath = Path.Combine(Path.GetTempPath(), "missing.png");
             Assert.Equal("", _canvas.ImagePath);
             AssertColor(_canvas.BackColor, _canvas.Pixel(100, 50));
+
+            // 文件正被别的程序只读打开
+            using (File.Open(_background, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                _canvas.ImagePath = _background;
+            }
+            Assert.Equal(_background, _canvas.ImagePath);
+            AssertColor(Color.Blue, _canvas.Pixel(100, 50));
         }
 
         [Fact]

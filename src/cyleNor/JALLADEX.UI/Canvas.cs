@@ -197,9 +197,10 @@ namespace JALLADEX.UI
                         _bitmap.Dispose();
                     }
 
-                    using (var stream = File.Open(value, FileMode.Open))
+                    using (var stream = File.Open(value, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (var image = Image.FromStream(stream))
                     {
-                        ImgData = (Bitmap)Image.FromStream(stream);
+                        ImgData = new Bitmap(image);
                     }
                     strImgPath = value;
 
@@ -337,6 +338,10 @@ namespace JALLADEX.UI
                 else
                 {
                     _bitmap = null;
+                    bufferGraphicsContext.Render(gg);
+                    bufferGraphics.Dispose();
+                    bufferGraphicsContext.Dispose();
+                    current.Dispose();
                     return;
                 }
 
