@@ -552,7 +552,7 @@ namespace JALLADEX.UI
 
         private void ImageMoveFunc(object? sender, MouseEventArgs e)
         {
-            if ((int)MouseButtons.Left == (int)e.Button)
+            if (MouseButtons.Left == e.Button)
             {
                 if (PointF.Empty == _panBasePoint)
                 {
@@ -563,7 +563,7 @@ namespace JALLADEX.UI
 
         private void ImageUPFunc(object? sender, MouseEventArgs e)
         {
-            if ((int)MouseButtons.Left == (int)e.Button || (int)MouseButtons.Right == (int)e.Button)
+            if (MouseButtons.Left == e.Button || MouseButtons.Right == e.Button)
             {
                 _panBasePoint = PointF.Empty;
                 _clickArea = ClickArea.AREA_UNKNOW;
@@ -581,7 +581,7 @@ namespace JALLADEX.UI
         private void Canvas_MouseMove(object sender, MouseEventArgs e)
         {
             //移动图形
-            if ((int)MouseButtons.Left == (int)e.Button)
+            if (MouseButtons.Left == e.Button)
             {
                 if (PointF.Empty == _panBasePoint)
                 {
@@ -605,7 +605,7 @@ namespace JALLADEX.UI
             }
 
             //旋转缺陷
-            if ((int)MouseButtons.Right == (int)e.Button)
+            if (MouseButtons.Right == e.Button)
             {
                 if (_panBasePoint == PointF.Empty || _clickArea == ClickArea.AREA_UNKNOW)
                 {
@@ -718,7 +718,7 @@ namespace JALLADEX.UI
             if (AllowSelectDefect)
             {
 
-                if ((int)MouseButtons.Left == (int)e.Button)
+                if (MouseButtons.Left == e.Button)
                 {
                     var defect = DefectList.LastOrDefault(d => funcContain.Invoke(d));
                     if (defect != null)
@@ -742,7 +742,7 @@ namespace JALLADEX.UI
                     }
 
                 }
-                if ((int)MouseButtons.Right == (int)e.Button)
+                if (MouseButtons.Right == e.Button)
                 {
                     //左键是选中缺陷，才能旋转
                     var point = PointHelper.ToImageCoordinate(e.Location, _matrix);
@@ -764,7 +764,7 @@ namespace JALLADEX.UI
         /// </summary>
         private void Canvas_MouseUp(object sender, MouseEventArgs e)
         {
-            if ((int)MouseButtons.Left == (int)e.Button || (int)MouseButtons.Right == (int)e.Button)
+            if (MouseButtons.Left == e.Button || MouseButtons.Right == e.Button)
             {
                 var tempPoint = PointHelper.ToImageCoordinate(e.Location, _matrix);
                 string logx = "x:" + tempPoint.X.ToString() + "Y:" + tempPoint.Y.ToString();
