@@ -386,17 +386,15 @@ namespace JALLADEX.UI
         private void Canvas_MouseWheel(object sender, MouseEventArgs e)
         {
             //在图片缩放状态
-            if (_clickArea == 0 || _clickArea == ClickArea.AREA_IMG)
+            if (_clickArea == ClickArea.AREA_UNKNOW || _clickArea == ClickArea.AREA_IMG)
             {
-                var num = e.Delta;
-
                 var point = PointHelper.ToImageCoordinate(e.Location, _matrix);
 
                 var matrix = new Matrix();
 
                 matrix.Translate(point.X, point.Y);
                 //判断偏移方向
-                if (num > 0)
+                if (e.Delta > 0)
                 {
                     matrix.Scale(1.1f, 1.1f);
                 }
@@ -412,15 +410,13 @@ namespace JALLADEX.UI
             //缺陷缩放
             else if (_clickArea == ClickArea.AREA_DEFECT)
             {
-                var num = e.Delta;
-
                 var matrix = _matrix.Clone();
                 matrix.Multiply(SelectedDefect.PrivateMatrix);
 
                 var point = PointHelper.ToImageCoordinate(e.Location, matrix);
 
                 SelectedDefect.Move(point.X, point.Y);
-                if (num > 0)
+                if (e.Delta > 0)
                 {
                     SelectedDefect.Scale(1.1f, 1.1f);
                     SelectedDefect.WholeDScale *= 1.1f;
