@@ -27,7 +27,7 @@ namespace JALLADEX.UI
         public List<GraphicsPath> GPathList = new List<GraphicsPath>();
         private GraphicsPath? _path = null;
         private string strImgPath = string.Empty;
-        private Mat strImgMat = new Mat();
+        private Mat _imgMat = new Mat();
         private PointF _panBasePoint = PointF.Empty;
         private ClickArea _clickArea = ClickArea.AREA_UNKNOW;
         private Dictionary<MouseButtons, Action<object, MouseEventArgs>> _mouseEventDic = new();
@@ -218,7 +218,7 @@ namespace JALLADEX.UI
         /// </summary>
         public Mat ImaMAt
         {
-            get => strImgMat;
+            get => _imgMat;
             set
             {
                 try
@@ -228,7 +228,7 @@ namespace JALLADEX.UI
                         _bitmap.Dispose();
                     }
                     ImgData = BitmapConverter.ToBitmap(value);
-                    strImgMat = value;
+                    _imgMat = value;
                 }
                 catch (Exception)
                 {
@@ -625,9 +625,9 @@ namespace JALLADEX.UI
                         var x1 = newPoint.X - SelectedDefect._defectCenterPoint.X;
                         var y1 = newPoint.Y - SelectedDefect._defectCenterPoint.Y;
 
-                        var timeCircleAngle = Math.Atan2(y, x);
-                        var antiTimeCircleAngle = Math.Atan2(y1, x1);
-                        SelectedDefect.DRoute = (antiTimeCircleAngle - timeCircleAngle) * 180 / Math.PI;
+                        var baseAngle = Math.Atan2(y, x);
+                        var newAngle = Math.Atan2(y1, x1);
+                        SelectedDefect.DRoute = (newAngle - baseAngle) * 180 / Math.PI;
                         Route = SelectedDefect.DRoute;
                         break;
                 }
