@@ -23,7 +23,7 @@ namespace JALLADEX.UI.Tests
         public void Wheel(int delta, int x, int y) => OnMouseWheel(new(MouseButtons.None, 0, x, y, delta));
         public void Key(Keys key) => OnKeyDown(new(key));
 
-        public void Click(int x, int y)
+        public void ClickAt(int x, int y)
         {
             Down(MouseButtons.Left, x, y);
             Up(MouseButtons.Left, x, y);
@@ -183,14 +183,14 @@ namespace JALLADEX.UI.Tests
         {
             _canvas.LoadPolygon(_background, Square(10, 10, 20));
             _canvas.LoadPolygon(_background, Square(20, 20, 20));
-            _canvas.Click(100, 50);
+            _canvas.ClickAt(100, 50);
             Assert.Same(_canvas.DefectList[1], _canvas.SelectedDefect);
 
-            _canvas.Click(140, 90);
+            _canvas.ClickAt(140, 90);
             Assert.Null(_canvas.SelectedDefect);
 
             _canvas.AllowSelectDefect = false;
-            _canvas.Click(100, 50);
+            _canvas.ClickAt(100, 50);
             Assert.Null(_canvas.SelectedDefect);
         }
 
@@ -199,7 +199,7 @@ namespace JALLADEX.UI.Tests
         {
             _canvas.LoadPolygon(_background, Square(10, 10, 20));
             var defect = _canvas.DefectList[0];
-            _canvas.Click(80, 40);
+            _canvas.ClickAt(80, 40);
             _canvas.Down(MouseButtons.Left, 80, 40);
             var before = PointHelper.ToImageCoordinate(new(80, 40), DefectToControl(defect));
             _canvas.Wheel(120, 80, 40);
@@ -225,7 +225,7 @@ namespace JALLADEX.UI.Tests
         {
             _canvas.LoadPolygon(_background, Square(10, 10, 20));
             var defect = _canvas.DefectList[0];
-            _canvas.Click(90, 40);
+            _canvas.ClickAt(90, 40);
             _canvas.Key(Keys.Right);
             _canvas.Down(MouseButtons.Right, 120, 40);
             _canvas.Drag(MouseButtons.Right, 100, 60);
@@ -246,7 +246,7 @@ namespace JALLADEX.UI.Tests
             _canvas.Key(Keys.Right);
             AssertNear(new(90, 40), CenterOnControl(defect));
 
-            _canvas.Click(90, 40);
+            _canvas.ClickAt(90, 40);
             _canvas.WholeScale = 2;
             _canvas.MoveStep = 3;
             _canvas.Key(Keys.Right);
@@ -271,11 +271,11 @@ namespace JALLADEX.UI.Tests
             _canvas.deleteDefect();
             Assert.Equal(2, _canvas.DefectList.Count);
 
-            _canvas.Click(90, 40);
+            _canvas.ClickAt(90, 40);
             _canvas.Key(Keys.Delete);
             Assert.Single(_canvas.DefectList);
 
-            _canvas.Click(120, 30);
+            _canvas.ClickAt(120, 30);
             var paints = _canvas.Paints;
             _canvas.deleteDefect();
             Assert.Empty(_canvas.DefectList);
@@ -287,7 +287,7 @@ namespace JALLADEX.UI.Tests
         {
             _canvas.LoadPolygon(_background, Square(10, 10, 20));
             AssertColor(Color.Blue, _canvas.Pixel(70, 40));
-            _canvas.Click(90, 40);
+            _canvas.ClickAt(90, 40);
             AssertColor(Color.Red, _canvas.Pixel(70, 40));
             _canvas.BrushColor = Brushes.Magenta;
             AssertColor(Color.Magenta, _canvas.Pixel(70, 40));
